@@ -1,0 +1,145 @@
+// Stand-in for SevenZipSharp, the SevenZip API over the native 7z.dll: NuGet does not serve it and
+// 7z.dll does not load here. It holds only the members that Packer calls, and hands the work on to
+// SharpCompress (read, test and extract zip, 7z, rar, tar, gz) and DotNetZip (append to a zip).
+using System;
+using System.IO;
+using System.Linq;
+using SharpCompress.Archives;
+using SharpCompress.Common;
+using SharpCompress.Readers;
+
+namespace SevenZip
+{
+    public class ArchiveFileInfo
+    {
+        public ulong Size { get; set; }
+    }
+
+    public class SevenZipExtractor
+    {
+        private static string libraryPath;
+        private readonly string file;
+        private readonly Lazy<Tuple<string[], ArchiveFileInfo[]>> listing;
+
+        public SevenZipExtractor(string archiveFullName) : this(archiveFullName, null) { }
+
+        public SevenZipExtractor(string archiveFullName, string password)
+        {
+            file = archiveFullName;
+            Password = password;
+            // read once, on first use, and kept: the list is read from several threads at once
+            listing = new Lazy<Tuple<string[], ArchiveFileInfo[]>>(() =>
+            {
+                using (IArchive archive = Open())
+                {
+                    IArchiveEntry[] files = Files(archive);
+                    return Tuple.Create(files.Select(e => e.Key).ToArray(),
+                        files.Select(e => new ArchiveFileInfo { Size = (ulong)e.Size }).ToArray());
+                }
+            });
+        }
+
+        /// The native library is not loaded here; the path is only kept
+        public static void SetLibraryPath(string libraryPath)
+        {
+            SevenZipExtractor.libraryPath = libraryPath;
+        }
+
+        public string Password { get; private set; }
+
+        public string[] ArchiveFileNames { get { return listing.Value.Item1; } }
+
+        public ArchiveFileInfo[] ArchiveFileData { get { return listing.Value.Item2; } }
+
+        public uint FilesCount { get { return (uint)ArchiveFileNames.Length; } }
+
+        public long PackedSize { get { return new FileInfo(file).Length; } }
+
+        /// True only when every entry reads through with the password given
+        public bool Check()
+        {
+            try
+            {
+                using (IArchive archive = Open())
+                {
+                    foreach (IArchiveEntry entry in Files(archive))
+                    {
+                        using (Stream data = entry.OpenEntryStream())
+                        {
+                            data.CopyTo(Stream.Null);
+                        }
+                    }
+                }
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        public void ExtractArchive(string directory)
+        {
+            Directory.CreateDirectory(directory);
+            using (IArchive archive = Open())
+            {
+                foreach (IArchiveEntry entry in archive.Entries)
+                {
+                    Extract(entry, directory);
+                }
+            }
+        }
+
+        public void ExtractFiles(string directory, params int[] indexes)
+        {
+            Directory.CreateDirectory(directory);
+            using (IArchive archive = Open())
+            {
+                IArchiveEntry[] files = Files(archive);
+                foreach (int index in indexes)
+                {
+                    Extract(files[index], directory);
+                }
+            }
+        }
+
+        private IArchive Open()
+        {
+            return ArchiveFactory.Open(file, new ReaderOptions { Password = Password });
+        }
+
+        private static IArchiveEntry[] Files(IArchive archive)
+        {
+            return archive.Entries.Where(e => !e.IsDirectory).ToArray();
+        }
+
+        private static void Extract(IArchiveEntry entry, string directory)
+        {
+            entry.WriteToDirectory(directory, new ExtractionOptions { ExtractFullPath = true, Overwrite = true });
+        }
+    }
+
+    public enum OutArchiveFormat { Zip }
+
+    public enum CompressionMode { Append }
+
+    public class SevenZipCompressor
+    {
+        public OutArchiveFormat ArchiveFormat { get; set; }
+
+        public CompressionMode CompressionMode { get; set; }
+
+        /// Appends the files, by their own names, to the zip on disk
+        public void CompressFiles(string archiveName, params string[] fileFullNames)
+        {
+            using (Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(archiveName))
+            {
+                foreach (string fileName in fileFullNames)
+                {
+                    zip.UpdateFile(fileName, "");
+                }
+                zip.Save();
+            }
+        }
+    }
+}
