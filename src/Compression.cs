@@ -17,15 +17,19 @@ namespace Packer
         private FolderBrowserDialog dFolderDialog;
         public StreamingArchive StreamedArchive;
         private String m_TempPath;
+        /// Instances not yet finalized; they share the temporary folder
+        private static int instances;
         public Compression(OpenFileDialog open,SaveFileDialog save , FolderBrowserDialog folder)
         {
             dOpenFileDialog = open;
             dSaveFileDialog = save;
             dFolderDialog = folder;
+            System.Threading.Interlocked.Increment(ref instances);
             Initalise7zip();
         }
         public Compression()
         {
+            System.Threading.Interlocked.Increment(ref instances);
             Initalise7zip();
         }
         public void Initalise7zip()
@@ -94,6 +98,7 @@ namespace Packer
         {
             string archivename = StreamedArchive.ArchivePath;
             StreamedArchive.Appendfiles(files, archivename);
+            StreamedArchive.extrator.Dispose();
 
             StreamingArchive arch = new StreamingArchive();
 
@@ -191,6 +196,7 @@ namespace Packer
 
 
             }
+            forma.Dispose();
         }
 
         /// Automatic Archiving when the user selects the shell option
@@ -424,6 +430,7 @@ namespace Packer
                         zip.AddFile(file, "");
                     }
                     zip.Save(dSaveFileDialog.FileName);
+                    zip.Dispose();
                     MessageBox.Show("File Created");
 
                 }
@@ -453,17 +460,25 @@ namespace Packer
 
 
                     zip.SaveSelfExtractor(dSaveFileDialog.FileName, options);
+                    zip.Dispose();
                     MessageBox.Show("File Created");
 
                 }
             }
         }
-        //Garbage Collections
+        //Garbage Collections: the last instance deletes the shared temporary folder
         ~Compression()
         {
-            if (System.IO.Directory.Exists(System.IO.Path.GetTempPath() + "xrar\\"))
+            if (System.Threading.Interlocked.Decrement(ref instances) == 0 && System.IO.Directory.Exists(System.IO.Path.GetTempPath() + "xrar\\"))
             {
-                System.IO.Directory.Delete(System.IO.Path.GetTempPath() + "xrar\\", true);
+                try
+                {
+                    System.IO.Directory.Delete(System.IO.Path.GetTempPath() + "xrar\\", true);
+                }
+                catch
+                {
+                    // a file still in use stays; a finalizer must not throw
+                }
             }
         }
         /// Streamed Archive Class; used for storing and holding files
@@ -480,7 +495,8 @@ namespace Packer
             public void Appendfiles(string[] files, string archivename)
             {
                 SevenZipCompressor compressor = new SevenZipCompressor();
-                compressor.ArchiveFormat = OutArchiveFormat.Zip;
+                string format = Path.GetExtension(archivename).ToLower();
+                compressor.ArchiveFormat = format == ".7z" ? OutArchiveFormat.SevenZip : format == ".tar" ? OutArchiveFormat.Tar : OutArchiveFormat.Zip;
                 compressor.CompressionMode = CompressionMode.Append;
                 compressor.CompressFiles(archivename, files);
             }

@@ -1,12 +1,15 @@
 // Stand-in for SevenZipSharp, the SevenZip API over the native 7z.dll: NuGet does not serve it and
 // 7z.dll does not load here. It holds only the members that Packer calls, and hands the work on to
-// SharpCompress (read, test and extract zip, 7z, rar, tar, gz) and DotNetZip (append to a zip).
+// SharpCompress (read, test and extract zip, 7z, rar, tar, gz; append to a tar) and DotNetZip (append to
+// a zip). No package here writes 7z, so appending to a 7z raises NotSupportedException.
 using System;
 using System.IO;
 using System.Linq;
 using SharpCompress.Archives;
+using SharpCompress.Archives.Tar;
 using SharpCompress.Common;
 using SharpCompress.Readers;
+using SharpCompress.Writers;
 
 namespace SevenZip
 {
@@ -15,7 +18,7 @@ namespace SevenZip
         public ulong Size { get; set; }
     }
 
-    public class SevenZipExtractor
+    public class SevenZipExtractor : IDisposable
     {
         private static string libraryPath;
         private readonly string file;
@@ -103,6 +106,9 @@ namespace SevenZip
             }
         }
 
+        /// Each call above opens and closes the archive itself: nothing stays open to release
+        public void Dispose() { }
+
         private IArchive Open()
         {
             return ArchiveFactory.Open(file, new ReaderOptions { Password = Password });
@@ -119,7 +125,7 @@ namespace SevenZip
         }
     }
 
-    public enum OutArchiveFormat { Zip }
+    public enum OutArchiveFormat { SevenZip, Zip, Tar }
 
     public enum CompressionMode { Append }
 
@@ -129,9 +135,29 @@ namespace SevenZip
 
         public CompressionMode CompressionMode { get; set; }
 
-        /// Appends the files, by their own names, to the zip on disk
+        /// Appends the files, by their own names, to the archive on disk, in ArchiveFormat
         public void CompressFiles(string archiveName, params string[] fileFullNames)
         {
+            if (ArchiveFormat == OutArchiveFormat.Tar)
+            {
+                using (TarArchive tar = TarArchive.Open(new MemoryStream(File.ReadAllBytes(archiveName))))
+                {
+                    foreach (string fileName in fileFullNames)
+                    {
+                        foreach (TarArchiveEntry same in tar.Entries.Where(e => e.Key == Path.GetFileName(fileName)).ToArray())
+                        {
+                            tar.RemoveEntry(same);
+                        }
+                        tar.AddEntry(Path.GetFileName(fileName), fileName);
+                    }
+                    tar.SaveTo(archiveName, new WriterOptions(CompressionType.None));
+                }
+                return;
+            }
+            if (ArchiveFormat != OutArchiveFormat.Zip)
+            {
+                throw new NotSupportedException("This stand-in writes no " + ArchiveFormat + " archives");
+            }
             using (Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(archiveName))
             {
                 foreach (string fileName in fileFullNames)

@@ -6,6 +6,10 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using Ionic.Zip;
+using SharpCompress.Archives;
+using SharpCompress.Archives.Tar;
+using SharpCompress.Common;
+using SharpCompress.Writers;
 using Xunit;
 
 namespace Packer.Tests
@@ -17,9 +21,6 @@ namespace Packer.Tests
 
         public CompressionTests()
         {
-            // a Compression left by an earlier test deletes the shared temp folder when it is finalized
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             Directory.CreateDirectory(dir);
         }
 
@@ -116,6 +117,18 @@ namespace Packer.Tests
             using (ZipFile onDisk = ZipFile.Read(zip))
                 Assert.Equal(new[] { "a.txt", "sub/b.txt", "c.txt" }, onDisk.Entries.Select(e => e.FileName));
             Assert.Equal("gamma", File.ReadAllText(compression.GetfilestoTemp(new[] { "c.txt" })[0]));
+
+            string tar = Path.Combine(dir, "sample.tar");
+            using (TarArchive archive = TarArchive.Create())
+            {
+                archive.AddEntry("a.txt", new MemoryStream(Encoding.ASCII.GetBytes("alpha")), true, 5);
+                archive.SaveTo(tar, new WriterOptions(CompressionType.None));
+            }
+            compression.onOpenFile(new[] { "o", tar });
+            compression.RefreshFile(new[] { added });
+            Assert.Equal(new[] { "a.txt", "c.txt" }, compression.StreamedArchive.Filenames);
+            using (IArchive onDisk = ArchiveFactory.Open(tar))
+                Assert.Equal(ArchiveType.Tar, onDisk.Type);
         }
 
         [Fact]
@@ -153,6 +166,12 @@ namespace Packer.Tests
         {
             compression.onOpenFile(new[] { "o", MakeZip() });
             compression.ExtractFilestoTemp();
+            // another Compression, finalized while this one still lists its temp copies
+            System.Threading.Thread other = new System.Threading.Thread(() => new Compression());
+            other.Start();
+            other.Join();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             string[] files = compression.GetfilestoTemp(new[] { "a.txt", "sub/b.txt" });
             Assert.Equal(new[] { "alpha", "beta-beta" }, files.Select(File.ReadAllText));
         }
