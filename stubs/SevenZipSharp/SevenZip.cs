@@ -144,11 +144,12 @@ namespace SevenZip
                 {
                     foreach (string fileName in fileFullNames)
                     {
-                        foreach (TarArchiveEntry same in tar.Entries.Where(e => e.Key == Path.GetFileName(fileName)).ToArray())
+                        string key = Path.GetFileName(fileName);
+                        foreach (TarArchiveEntry same in tar.Entries.Where(e => e.Key == key).ToArray())
                         {
                             tar.RemoveEntry(same);
                         }
-                        tar.AddEntry(Path.GetFileName(fileName), fileName);
+                        tar.AddEntry(key, fileName);
                     }
                     tar.SaveTo(archiveName, new WriterOptions(CompressionType.None));
                 }
