@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Linq;
 using SevenZip;
 using System.Windows.Forms;
 using System.IO;
@@ -392,7 +391,6 @@ namespace Packer
                 if (dSaveFile == DialogResult.OK)
                 {
                     string InFileName = System.IO.Path.GetFullPath(dOpenFileDialog.FileName);
-                    string FileType = System.IO.Path.GetExtension(InFileName);
                     if (ExtractZip(InFileName,dFolderDialog.SelectedPath))
                         System.Diagnostics.Process.Start(dFolderDialog.SelectedPath);
                    
@@ -514,7 +512,6 @@ namespace Packer
                 string tempfilename = System.IO.Path.GetTempPath() + "xraro\\" + System.IO.Path.GetFileName(filename);
 
                 extrator = new SevenZipExtractor(tempfilename);
-                string Password = extrator.Password;
 
                 if (!extrator.Check())
                 {
@@ -555,19 +552,16 @@ namespace Packer
             /// Uses Multi-Threading to get file information from Archive
             private void multisortelements()
             {
-                int[] t;
                 string[] Files;
                 UInt64 uncompsize = 0;
                 UInt64[] size;
                 object sizeLock = new object();
-                t = Enumerable.Range(0, (int)extrator.FilesCount).ToArray();
-                var rangePartitioner = Partitioner.Create(0, t.Length);
+                var rangePartitioner = Partitioner.Create(0, (int)extrator.FilesCount);
                 Files = new string[extrator.FilesCount];
                 size = new UInt64[extrator.FilesCount];
                 
                 
                 //sort all files
-                int proces = 0;
                     Parallel.ForEach(rangePartitioner, (range, loopState) =>
                     {
                         for (int i = range.Item1; i < range.Item2; i++)
@@ -578,7 +572,6 @@ namespace Packer
                             {
                                 uncompsize += extrator.ArchiveFileData[i].Size;
                             }
-                            proces++;
                         }
 
                     });

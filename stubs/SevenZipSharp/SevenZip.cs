@@ -22,6 +22,7 @@ namespace SevenZip
     {
         private static string libraryPath;
         private readonly string file;
+        private readonly string password;
         private readonly Lazy<Tuple<string[], ArchiveFileInfo[]>> listing;
 
         public SevenZipExtractor(string archiveFullName) : this(archiveFullName, null) { }
@@ -29,7 +30,7 @@ namespace SevenZip
         public SevenZipExtractor(string archiveFullName, string password)
         {
             file = archiveFullName;
-            Password = password;
+            this.password = password;
             // read once, on first use, and kept: the list is read from several threads at once
             listing = new Lazy<Tuple<string[], ArchiveFileInfo[]>>(() =>
             {
@@ -47,8 +48,6 @@ namespace SevenZip
         {
             SevenZipExtractor.libraryPath = libraryPath;
         }
-
-        public string Password { get; private set; }
 
         public string[] ArchiveFileNames { get { return listing.Value.Item1; } }
 
@@ -111,7 +110,7 @@ namespace SevenZip
 
         private IArchive Open()
         {
-            return ArchiveFactory.Open(file, new ReaderOptions { Password = Password });
+            return ArchiveFactory.Open(file, new ReaderOptions { Password = password });
         }
 
         private static IArchiveEntry[] Files(IArchive archive)
