@@ -166,8 +166,8 @@ namespace Packer
             Compressing forma = new Compressing();
             forma.Show();
             InitaliseZipSaveDialog();
-            DialogResult dOpenFile = dSaveFileDialog.ShowDialog();
-            if (dOpenFile == DialogResult.OK)
+            DialogResult dSaveFile = dSaveFileDialog.ShowDialog();
+            if (dSaveFile == DialogResult.OK)
             {
 
 
@@ -245,8 +245,8 @@ namespace Packer
         public void ExtractFiles(Int32[]selection)
         {
 
-            DialogResult dOpenFile = dFolderDialog.ShowDialog();
-            if (dOpenFile == DialogResult.OK)
+            DialogResult dSaveFile = dFolderDialog.ShowDialog();
+            if (dSaveFile == DialogResult.OK)
             {
 
                 StreamedArchive.extrator.ExtractFiles(dFolderDialog.SelectedPath, selection);
